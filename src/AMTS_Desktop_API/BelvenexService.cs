@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
-using OPM = BelveNex.OpmDesktop;
-using AMBS = BelveNex.BaseServices;
 using AM = BelveNex;
 using API_Messages = BelveNex.Communications.Server.AMTS.Desktop.API.Messages;
 

@@ -3,8 +3,6 @@ using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
-using OPM = BelveNex.OpmDesktop;
-using AMBS = BelveNex.BaseServices;
 
 namespace BelveNex.Communications.Server.AMTS.Desktop.API
 {

@@ -38,7 +38,7 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
         #endregion
 
         #region Properties
-        private IAMTS ServerImplementor { get; set; }
+        internal IAMTS ServerImplementor { get; set; }
         protected string m_EventLogSourceName = "Belvenex 2022";
         #endregion
 

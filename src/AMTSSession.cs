@@ -7,7 +7,7 @@ namespace BelveNex.Communications.Server.AMTS
 	[ClassInterface(ClassInterfaceType.AutoDual)]
 	[ComVisible(true)]
 	[Guid("4682BF20-82BA-44F7-976E-892F8F00E088")]
-	public class Session
+	public class AMTSSession
 	{
 		#region Properties
 
@@ -48,7 +48,7 @@ namespace BelveNex.Communications.Server.AMTS
 
 		#region Constructors
 
-		public Session()
+		public AMTSSession()
 		{
 			m_SessionID = "{" + Guid.NewGuid().ToString() + "}";
 		}
