@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using BelveNex.Communications.Server.AMTS;
 using BelveNex.Communications.Server.AMTS.Desktop.API;
@@ -26,6 +27,7 @@ namespace BelveNex.TaskService
             public RunningTaskConstruct Task;
             public ArrayList Variables;
             public string LogPath;
+            public string Account;
             public Timer Timer;
         }
 
@@ -87,7 +89,8 @@ namespace BelveNex.TaskService
                     IsQueued = true
                 },
                 Variables = Request.Variables,
-                LogPath = Request.LogPath
+                LogPath = Request.LogPath,
+                Account = string.Join("\\", new[] { Request.LogonDomain, Request.LogonUsername }.Where(part => !string.IsNullOrEmpty(part)))
             };
             lock (m_Lock)
             {
@@ -314,7 +317,8 @@ namespace BelveNex.TaskService
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(logPath));
-                File.AppendAllText(logPath, string.Format("{0:s},{1},{2},{3}{4}", DateTime.Now, instance.Task.InstanceID, instance.Task.TaskName, status, Environment.NewLine));
+                string line = string.Format("{0:s},{1},{2},{3},{4}", DateTime.Now, instance.Task.InstanceID, instance.Task.TaskName, instance.Account, status);
+                File.AppendAllText(logPath, line + Environment.NewLine);
             }
             catch (Exception err)
             {

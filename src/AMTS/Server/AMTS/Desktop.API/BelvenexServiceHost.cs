@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using BelveNex.Utilities.v11;
 
@@ -53,7 +54,13 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
             serviceBehavior.InstanceContextMode = InstanceContextMode.Single;
             serviceBehavior.ConcurrencyMode = ConcurrencyMode.Multiple;
 
-            m_ServiceHost.AddServiceEndpoint(typeof(IBelvenexService), new WebHttpBinding(), "");
+            ServiceEndpoint endpoint = m_ServiceHost.AddServiceEndpoint(typeof(IBelvenexService), new WebHttpBinding(), "");
+
+            //	Mono dispatches to the first operation whose template matches, so the literal
+            //	tasks/instances/running/get must come before tasks/instances/{instanceId}/get
+            OperationDescription runningInstances = endpoint.Contract.Operations.Find("GetRunningInstances");
+            endpoint.Contract.Operations.Remove(runningInstances);
+            endpoint.Contract.Operations.Insert(0, runningInstances);
         }
 
         public void Open()
