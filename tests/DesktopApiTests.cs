@@ -106,7 +106,7 @@ namespace Backend.Tests
         [Fact]
         public void GetInstance_TellsRunningQueuedAndCompleted()
         {
-            using (var api = new ApiHost(2))
+            using (var api = new ApiHost(3))
             {
                 string first = Start(api, "{\"v\",\"1\"}");
                 string second = Start(api, "");
