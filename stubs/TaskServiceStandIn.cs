@@ -329,8 +329,10 @@ namespace BelveNex.TaskService
         private static string Unquote(string text)
         {
             if (text != null && text.Length >= 2 && text.StartsWith("\"") && text.EndsWith("\""))
-                return text.Substring(1, text.Length - 2);
-            return text;
+                text = text.Substring(1, text.Length - 2);
+            if (text == "**empty_symb**")
+                return string.Empty;
+            return text?.Replace("**q_symb**", ";").Replace("**e_symb**", "=").Replace("**b_symb**", "\\").Replace("**qu_symb**", "\"");
         }
 
         #endregion

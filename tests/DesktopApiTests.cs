@@ -42,10 +42,11 @@ namespace Backend.Tests
                 Assert.Equal("success", (string)started["Result"]);
                 Assert.False(string.IsNullOrEmpty((string)started["Data"]["InstanceID"]));
 
-                JObject ended = api.Call("POST", RunPath("7", true, "{\"name\",\"value\"|\"other\",\"2\"}", logLocation));
+                JObject ended = api.Call("POST", RunPath("7", true, "{\"path\",\"C:\\temp\\out\"|\"other\",\"\"}", logLocation));
                 Assert.Equal("success", (string)ended["Data"]["Result"]);
-                Assert.Equal("value", (string)ended["Data"]["Variables"][0]["Value"]);
+                Assert.Equal("C:\\temp\\out", (string)ended["Data"]["Variables"][0]["Value"]);
                 Assert.Equal("other", (string)ended["Data"]["Variables"][1]["Name"]);
+                Assert.Equal("", (string)ended["Data"]["Variables"][1]["Value"]);
                 string instanceID = (string)ended["Data"]["InstanceID"];
                 Assert.Contains(instanceID, File.ReadAllText(Path.Combine(logLocation, instanceID + ".csv")));
             }

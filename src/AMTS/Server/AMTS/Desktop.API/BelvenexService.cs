@@ -620,6 +620,7 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
 
         protected void WriteToLog(StringBuilder entry)
         {
+            StringManager.GuardedWriteToEventLog(m_EventLogSourceName, entry.ToString(), EventLogEntryType.Information);
         }
 
         private Response<T> BaseMethod<T>(Action<StringBuilder> Logging, Action<Response<T>> DoWork)
