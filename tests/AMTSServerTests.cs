@@ -1,11 +1,13 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BelveNex.Constructs.v11;
 using BelveNex.Messages.WCF.AMTS;
 using BelveNex.Utilities.v11;
@@ -63,7 +65,16 @@ namespace Backend.Tests
                 Thread.Sleep(1500);
                 Assert.False(string.IsNullOrEmpty(host.Authenticate(AmtsHost.Password)));
                 Assert.False(string.IsNullOrEmpty(host.Authenticate(StringManager.EncryptWithMostAdvanced(AmtsHost.Password))));
+
+                //	Logins at once each keep their session
+                var tokens = new ConcurrentBag<string>();
+                Parallel.For(0, 2000, i => tokens.Add(host.Server.Service.Authenticate(new AuthenticationRequestMessage { Password = AmtsHost.Password }).Token));
+                Assert.All(tokens, token => Assert.NotNull(host.Server.Service.GetSessionFromSessionID(token)));
             }
+
+            //	No answer from the task service is a rejection
+            using (var host = new AmtsHost(new SilentTaskService()))
+                Assert.Equal(string.Empty, host.Authenticate(AmtsHost.Password));
         }
 
         [Fact]

@@ -22,15 +22,16 @@ namespace Backend.Tests
     {
         public const string Password = "s3cret";
 
-        public readonly TaskServiceStandIn TaskService = new TaskServiceStandIn(Password, TimeSpan.FromMinutes(5));
+        public readonly TaskServiceStandIn TaskService;
         public readonly SuperServer Server = new SuperServer();
         public readonly int Port = FreePort();
         public string Url { get { return "http://127.0.0.1:" + Port + "/AMTS/"; } }
         public readonly IAMTSHTTPServiceContract Client;
         private readonly ChannelFactory<IAMTSHTTPServiceContract> m_Factory;
 
-        public AmtsHost()
+        public AmtsHost(TaskServiceStandIn taskService = null)
         {
+            TaskService = taskService ?? new TaskServiceStandIn(Password, TimeSpan.FromMinutes(5));
             Server.ServerImplementor = TaskService;
             Server.HTTPServicePort = Port;
             Server.Open();
@@ -56,6 +57,19 @@ namespace Backend.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+    }
+
+    /// <summary>
+    ///		A task service whose Authenticate gives no answer
+    /// </summary>
+    public class SilentTaskService : TaskServiceStandIn, IAMTS
+    {
+        public SilentTaskService() : base(AmtsHost.Password, TimeSpan.FromMinutes(5)) { }
+
+        AuthenticationResponseMessage IAMTS.Authenticate(AuthenticationRequestMessage Request, AMTSSession theSession)
+        {
+            return null;
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -30,14 +31,14 @@ namespace BelveNex.Communications.Server.AMTS
             internal get { return m_ServerImplementor; }
             set { m_ServerImplementor = value; }
         }
-        protected Dictionary<string, AMTSSession> m_Sessions = null;
+        protected ConcurrentDictionary<string, AMTSSession> m_Sessions = null;
         private string m_EventLogSource = "Belvenex 2022";
         #endregion
 
         #region Public Methods
         public AMTSWCFServer()
         {
-            m_Sessions = new Dictionary<string, AMTSSession>();
+            m_Sessions = new ConcurrentDictionary<string, AMTSSession>();
         }
 
         public AMTSSession GetSessionFromSessionID(string SessionID)
@@ -94,10 +95,17 @@ namespace BelveNex.Communications.Server.AMTS
             {
                 // Store the session; it is needed on subsequent calls
                 response.Token = session.SessionID;
-                m_Sessions.Add(session.SessionID, session);
+                m_Sessions.TryAdd(session.SessionID, session);
             }
             else
             {
+                // No answer from the task service is a rejection
+                if (response == null)
+                {
+                    response = new AuthenticationResponseMessage();
+                    response.ResultCode = AuthenticationResultCodes_t.Rejected;
+                }
+
                 // Clear the token (it is required)
                 response.Token = string.Empty;
 
