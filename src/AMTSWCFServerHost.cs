@@ -84,13 +84,13 @@ namespace BelveNex.Communications.Server.AMTS
 						string sslInfo_UseSecurity = InfoManager.GetXmlElementValue(sslConfigBody, "UseSecurity");
 						string sslInfo_CertStoreLocation = InfoManager.GetXmlElementValue(sslConfigBody, "CertStoreLocation");
 						string sslInfo_CertStoreName = InfoManager.GetXmlElementValue(sslConfigBody, "CertStoreName");
-						string sslInfo_CertStoreType = InfoManager.GetXmlElementValue(sslConfigBody, "CertSearchType");
+						string sslInfo_CertSearchType = InfoManager.GetXmlElementValue(sslConfigBody, "CertSearchType");
 						string sslInfo_CertSearchValue = InfoManager.GetXmlElementValue(sslConfigBody, "CertSearchValue");
 
 						m_UseSecurity = bool.Parse(sslInfo_UseSecurity);
 						m_CertStoreLocation = (System.Security.Cryptography.X509Certificates.StoreLocation)Enum.Parse(m_CertStoreLocation.GetType(), sslInfo_CertStoreLocation);
 						m_CertStoreName = (System.Security.Cryptography.X509Certificates.StoreName)Enum.Parse(m_CertStoreName.GetType(), sslInfo_CertStoreName);
-						m_CertSearchType = (System.Security.Cryptography.X509Certificates.X509FindType)Enum.Parse(m_CertSearchType.GetType(), sslInfo_CertStoreType);
+						m_CertSearchType = (System.Security.Cryptography.X509Certificates.X509FindType)Enum.Parse(m_CertSearchType.GetType(), sslInfo_CertSearchType);
 						m_CertSearchValue = sslInfo_CertSearchValue;
 
 						var sslDebugInfo = new System.Text.StringBuilder();

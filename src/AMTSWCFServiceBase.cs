@@ -213,12 +213,12 @@ namespace BelveNex.Communications.Server.AMTS
         /// <summary>
         /// Close this communication channel
         /// </summary>
-        /// <param name="parameters">The parameters required for closing the channgel</param>
+        /// <param name="parameters">The parameters required for closing the channel</param>
         protected void CloseChannel(object parameters)
         {
-            object[] x = (object[])parameters;
+            object[] args = (object[])parameters;
 
-            IContextChannel contextChannel = (IContextChannel)x[0];
+            IContextChannel contextChannel = (IContextChannel)args[0];
             System.Threading.Thread.Sleep(1000);
             
             if (contextChannel != null)

@@ -343,7 +343,7 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
                        Byte[] content = new UTF8Encoding(true).GetBytes(aml);
                        fs.Write(content, 0, content.Length);
                    }
-                   BelveNex.Messages.WCF.AMTS.RunTaskRequestMessage RequestMessage = new BelveNex.Messages.WCF.AMTS.RunTaskRequestMessage()
+                   BelveNex.Messages.WCF.AMTS.RunTaskRequestMessage requestMessage = new BelveNex.Messages.WCF.AMTS.RunTaskRequestMessage()
                    {
                        TaskPath = tempFileLocation,
                        TaskName = taskName ?? "Task pushed by API PushAndRunTask"
@@ -354,7 +354,7 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
                        logLocation = string.IsNullOrWhiteSpace(logLocation) ? defaultLogLocation : logLocation;
                        logName = string.IsNullOrWhiteSpace(logName) ? "$INSTANCE_ID$.csv" : logName + ".csv";
                        string logPath = Path.Combine(logLocation, logName);
-                       RequestMessage.LogPath = logPath;
+                       requestMessage.LogPath = logPath;
                    }
                    if (!string.IsNullOrEmpty(runas))
                    {
@@ -389,9 +389,9 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
                                domain = username.Substring(0, index);
                                username = username.Substring(index + 1);
                            }
-                           RequestMessage.LogonUsername = username;
-                           RequestMessage.LogonPassword = password;
-                           RequestMessage.LogonDomain = domain;
+                           requestMessage.LogonUsername = username;
+                           requestMessage.LogonPassword = password;
+                           requestMessage.LogonDomain = domain;
                        }
                        else
                        {
@@ -404,7 +404,7 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
                    {
                        try
                        {
-                           RequestMessage.Variables = new ArrayList(ExtractVariables(variables));
+                           requestMessage.Variables = new ArrayList(ExtractVariables(variables));
                        }
                        catch (Exception e)
                        {
@@ -413,7 +413,7 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
                            return;
                        }
                    }
-                   BelveNex.Messages.WCF.AMTS.RunTaskResponseMessage managedTaskResult = ServerImplementor.RunTask(RequestMessage, new AMTSSession());
+                   BelveNex.Messages.WCF.AMTS.RunTaskResponseMessage managedTaskResult = ServerImplementor.RunTask(requestMessage, new AMTSSession());
                    if (managedTaskResult.Result == TaskRunRequestResult_t.Successful || managedTaskResult.Result == TaskRunRequestResult_t.SuccessfulButLast1KStorageFailed)
                    {
                        if (block == true)
@@ -679,8 +679,8 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
         {
             List<VariableInfo> variables = new List<VariableInfo>();
 
-            JArray a = JArray.Parse(jsonStr);
-            foreach (JToken token in a)
+            JArray jsonVariables = JArray.Parse(jsonStr);
+            foreach (JToken token in jsonVariables)
             {
                 foreach (JProperty prop in token)
                 {
