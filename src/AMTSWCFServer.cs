@@ -1073,7 +1073,6 @@ namespace BelveNex.Communications.Server.AMTS
             string preString = "***Compressed***";
             if (! string.IsNullOrEmpty(response.HolidayFile))
             {
-                int holidayFileSize = response.HolidayFile.Length;
                 // Convert holiday file to stream
                 byte[] buffer = Encoding.Unicode.GetBytes(response.HolidayFile);
                 MemoryStream holidayFileDataStream = new MemoryStream(buffer);
@@ -1086,8 +1085,6 @@ namespace BelveNex.Communications.Server.AMTS
                 // Convert to string 
                 byte[] outbuffer = compressedStream.ToArray();
                 response.HolidayFile = preString + System.Convert.ToBase64String(outbuffer);
-
-                int compressedHolidaySize = response.HolidayFile.Length;
             }
 
             return response;            

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security;
 using System.ServiceModel;
 using System.ServiceModel.Web;
@@ -81,7 +82,7 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
         {
             return new Response<object>()
             {
-                Data = string.Format("Status code: {0}", 200),
+                Data = string.Format("Status code: {0}", (int)HttpStatusCode.OK),
                 Result = SUCCESS,
                 Info = string.Format("DateTime: {0}", DateTime.Now)
             };
@@ -246,19 +247,19 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
                                 found = true;
                                 switch (completedTask.TaskStatus)
                                 {
-                                    case 0: //Success
+                                    case (int)TaskResult.Success:
                                         result = SUCCESS;
                                         break;
-                                    case 1: //Failure
+                                    case (int)TaskResult.Failure:
                                         result = FAILURE;
                                         break;
-                                    case 2: //Stopped
+                                    case (int)TaskResult.Stopped:
                                         result = STOPPED;
                                         break;
-                                    case 3: //Priority aborted
+                                    case (int)TaskResult.PriorityAbort:
                                         result = PRIORITYABORTED;
                                         break;
-                                    case 4: //Aborted
+                                    case (int)TaskResult.Aborted:
                                         result = ABORTED;
                                         break;
                                 }
@@ -699,16 +700,12 @@ namespace BelveNex.Communications.Server.AMTS.Desktop.API
             //Need to escape not only the quotes but "=" and ";" too. 
             //This way the $VARIABLE=x;y=z$ will be consumed and retrieved correctly
             text = text.Replace(";", "**q_symb**").Replace("=", "**e_symb**").Replace("\\", "**b_symb**");
-            string leftText = string.Empty;
-            string srcText = string.Empty;
             if (text.Length != 2)
             {
-                leftText = string.Empty;
-                srcText = text.Substring(1, text.Length - 2);
+                string srcText = text.Substring(1, text.Length - 2);
                 if (srcText.Contains("\""))
                 {
-                    leftText = srcText.Replace("\"", "**qu_symb**");
-                    text = "\"" + leftText + "\"";
+                    text = "\"" + srcText.Replace("\"", "**qu_symb**") + "\"";
                 }
             }
             else
